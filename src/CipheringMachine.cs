@@ -36,6 +36,14 @@ namespace CipheringMachine
 		public static bool isRunning;
 		public static bool isInitialized; // защищает от повторного запуска EnsureInitialized()
 
+		[STAThread]
+		public static void Main() // ТОЧКА ВХОДА
+		{
+			EnsureInitialized();
+			InitializeComponents();
+			ShowPolaritySelection();
+		}
+
 		public static void RunServer(System.Action<string> OnProcessCommand) // приём одного сообщения и передача его расшифровки в OnProcessCommand
 		{
 			ulong IncomeMessageLength; // Длина входящего сообщения

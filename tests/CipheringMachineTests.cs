@@ -1,0 +1,207 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using Machine = CipheringMachine.CipheringMachine;
+using Core = CryptingCore2.CryptingCore2;
+using State = CryptingCore2_implementation______.CryptingCore2_implementation______;
+
+// состояние программы статическое: тесты идут по одному
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class CipheringMachineTests
+{
+	const string Error = "[ИЗВИНИТЕ, ЧТО-ТО НЕ ТАК СО СВЯЗЬЮ С СОБЕСЕДНИКОМ]";
+	const string Message = "Привет, Alice! Как дела у Bob?";
+
+	static string Shipped(string name) // копия поставляемого файла во временной папке
+	{
+		var copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + name);
+		File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name), copy);
+		return copy;
+	}
+
+	static void LoadShipped()
+	{
+		Assert.Equal(0, Core.LoadAlphabet(Shipped("alphabet.bin")));
+		Assert.Equal(0, Core.LoadDict(Shipped("dictionary.txt")));
+	}
+
+	static byte[] Bytes(BitArray word)
+	{
+		var result = new byte[word.Length / 8];
+		word.CopyTo(result, 0);
+		return result;
+	}
+
+	static Control[] ChatControls()
+	{
+		return new Control[] { Machine.mytextbox, Machine.theirtextbox, Machine.sendbutton, Machine.peerAddressTextBox,
+			Machine.слушатьКнопка, Machine.подпись, Machine.correctingLetter, Machine.кнопкаОткрытьСловарь, Machine.кнопкаОткрытьАлфавит };
+	}
+
+	static void RunForm(Action onShown) // запуск, как в Main; onShown на показанной форме, затем окно закрывается
+	{
+		Exception error = null;
+		Machine.EnsureInitialized();
+		Machine.InitializeComponents();
+		Machine.mainform.Shown += (s, e) =>
+		{
+			try { onShown(); } catch (Exception x) { error = x; }
+			Machine.mainform.Close();
+		};
+		Machine.ShowPolaritySelection();
+		Assert.Null(error);
+	}
+
+	[Fact]
+	public void StartShowsOnlyThePolarityButtons()
+	{
+		RunForm(() =>
+		{
+			Assert.Equal("Реликвия", Machine.mainform.Text);
+			Assert.True(Machine.кнопка1.Visible && Machine.кнопка2.Visible);
+			Assert.Equal("Полярность \"+\"", Machine.кнопка1.Text);
+			Assert.Equal("Полярность \"-\"", Machine.кнопка2.Text);
+			Assert.All(ChatControls(), c => Assert.False(c.Visible));
+		});
+	}
+
+	[Theory]
+	[InlineData(true, 13999, 14000)]
+	[InlineData(false, 14000, 13999)]
+	public void PolaritySetsPortsAndShowsTheChat(bool plus, int send, int listen)
+	{
+		RunForm(() =>
+		{
+			(plus ? Machine.кнопка1 : Machine.кнопка2).PerformClick();
+			Assert.Equal(send, Machine.port1);
+			Assert.Equal(listen, Machine.port2);
+			Assert.All(ChatControls(), c => Assert.True(c.Visible));
+			Assert.False(Machine.кнопка1.Visible || Machine.кнопка2.Visible);
+		});
+	}
+
+	[Fact]
+	public void AlphabetIsReadFromItsFile()
+	{
+		var file = Shipped("alphabet.bin");
+		var bytes = File.ReadAllBytes(file);
+		Assert.Equal(0, Core.LoadAlphabet(file));
+		Assert.Equal(168, State.LENGTH_OF_ALPHABET);
+		Assert.Equal(1000, State.LENGTH_OF_SYMBOL);
+		Assert.Equal(168, State.alphabet.Length);
+		Assert.Equal(bytes.Skip(8).Take(125), Bytes(State.alphabet[0]));
+		Assert.Equal(bytes.Skip(8 + 167 * 125), Bytes(State.alphabet[167]));
+		Assert.Equal(-1, Core.LoadAlphabet(file + ".нет"));
+	}
+
+	[Fact]
+	public void DictionaryMapsEachDistinctCharacterBothWays()
+	{
+		var file = Shipped("dictionary.txt");
+		var distinct = File.ReadAllText(file).Distinct().ToArray();
+		Assert.Equal(0, Core.LoadDict(file));
+		Assert.Equal(distinct.Length, State.avdict.Count);
+		Assert.Equal(distinct.Length, State.revdict.Count);
+		Assert.All(distinct, c => Assert.Equal(c, State.revdict[State.avdict[c]]));
+		Assert.Equal(-1, Core.LoadDict(file + ".нет"));
+	}
+
+	[Fact]
+	public void SentMessageIsReceivedAndShown()
+	{
+		LoadShipped();
+		Machine.InitializeComponents();
+		Machine.Ports(Machine.кнопка1, EventArgs.Empty);
+		Machine.port2 = Machine.port1; // собеседник слушает порт, на который мы отправляем
+		Machine.peerAddressTextBox.Text = "localhost";
+		Machine.mytextbox.Text = Message;
+		var server = new Thread(() => Machine.RunServer(Machine.ProcessCommand));
+		server.Start();
+		for (var i = 0; i < 100; i++) // пока сервер не слушает, отправка сообщает об ошибке
+		{
+			Machine.theirtextbox.Text = "";
+			Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
+			if (Machine.theirtextbox.Text != Error)
+				break;
+			Thread.Sleep(50);
+		}
+		Assert.True(server.Join(20000));
+		Assert.Equal(Message, Machine.theirtextbox.Text);
+	}
+
+	[Fact]
+	public void SendingToNobodyShowsTheErrorText()
+	{
+		Machine.InitializeComponents();
+		Machine.Ports(Machine.кнопка1, EventArgs.Empty);
+		Machine.peerAddressTextBox.Text = "localhost";
+		Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
+		Assert.Equal(Error, Machine.theirtextbox.Text);
+	}
+
+	[Fact]
+	public void ClickWithALetterCorrectsThatCharacter()
+	{
+		LoadShipped();
+		var data = Core.Cipher(Message);
+		Core.LoadMessageToModule(data);
+		Core.EraseAllEdits();
+		RunForm(() =>
+		{
+			Machine.кнопка1.PerformClick();
+			Machine.ProcessCommand(Core.Uncipher(false));
+			var at = Machine.theirtextbox.GetPositionFromCharIndex(2);
+			var click = new MouseEventArgs(MouseButtons.Left, 1, at.X + 1, at.Y + 1, 0);
+			Machine.tryToClick(Machine.theirtextbox, click); // поле исправления пустое
+			Assert.Equal(Message, Machine.theirtextbox.Text);
+			Machine.correctingLetter.Text = "Ж";
+			Machine.tryToClick(Machine.theirtextbox, click);
+			Assert.Equal("ПрЖвет, Alice! Как дела у Bob?", Machine.theirtextbox.Text);
+		});
+		Assert.Equal(1, Core.AddEdit(2, 'z'));
+		Assert.Equal("Прzвет, Alice! Как дела у Bob?", Core.Uncipher(true));
+		Assert.Equal(data.Skip(2 * 125).Take(125), Bytes(State.alphabet[State.avdict['z']])); // алфавит запоминает исправленное кодовое слово
+		Assert.Equal(-1, Core.AddEdit(3, '€'));
+	}
+
+	[Fact]
+	public void ClosingSavesTheChangedAlphabet()
+	{
+		LoadShipped();
+		var file = State.fileName;
+		Core.Cipher(Message); // шифрование меняет алфавит
+		var changed = State.alphabet.Select(Bytes).ToArray();
+		Assert.NotEqual(File.ReadAllBytes(file).Skip(8), changed.SelectMany(b => b));
+		RunForm(() => { });
+		Assert.Equal(0, Core.LoadAlphabet(file));
+		Assert.Equal(changed, State.alphabet.Select(Bytes).ToArray());
+		File.Delete(file); // без файла алфавита ничего не пишется
+		Machine.StopProgram(Machine.mainform, EventArgs.Empty);
+		Assert.False(File.Exists(file));
+	}
+
+	[Fact]
+	public void NearestCodewordIsChosenDespiteFlippedBits()
+	{
+		LoadShipped();
+		var word = new BitArray(State.alphabet[77]);
+		for (var j = 0; j < 1000; j += 5)
+			word[j] = !word[j];
+		Assert.Equal(77, State.theSamestLiter(word));
+	}
+
+	[Fact]
+	public void CipherGivesTheCodewordsThenFewerRandomBytesThanOne()
+	{
+		LoadShipped();
+		var first = Bytes(State.alphabet[State.avdict[Message[0]]]);
+		var data = Core.Cipher(Message);
+		Assert.InRange(data.Length, Message.Length * 125, Message.Length * 125 + 124);
+		Assert.Equal(first, data.Take(125));
+	}
+}
