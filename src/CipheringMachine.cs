@@ -65,7 +65,15 @@ namespace CipheringMachine
 				ns.Close();
 			if (client != null)
 				client.Close();
-			var str=CryptingCore2.CryptingCore2.Uncipher(false);
+			string str;
+			try
+			{
+				str=CryptingCore2.CryptingCore2.Uncipher(false);
+			}
+			catch (System.Exception) // не загружены алфавит или словарь
+			{
+				str="[ИЗВИНИТЕ, ЧТО-ТО НЕ ТАК С АЛФАВИТОМ, СЛОВАРЁМ ИЛИ СООБЩЕНИЕМ]";
+			}
 			OnProcessCommand(str); // обработка принятого сообщения
 			listener.Stop();
 		}
@@ -73,8 +81,8 @@ namespace CipheringMachine
 		// Теперь метод для обработки команд
 		public static void ProcessCommand(string info) // вывод принятого сообщения
 		{
-			// Присвойте полученную строку в поле вывода
-			theirtextbox.Text=info;
+			// Присвойте полученную строку в поле вывода (в потоке окна: сообщение приходит из потока приёма)
+			theirtextbox.Invoke(new System.Action(()=>theirtextbox.Text=info));
 		}
 		
 		public static void SendMessage(System.Object Sender, System.EventArgs Args)
@@ -86,11 +94,11 @@ namespace CipheringMachine
 			// трюк, чтобы может было поймать исключение
 			try
 			{
+				byte[] data=CryptingCore2.CryptingCore2.Cipher(txt); // до соединения: если не зашифровать, собеседник не ждёт
 				var client=new TcpClient(peerAddressTextBox.Text,port1);
 				// BinaryWriter позволяет записывать данные в поток
 				var ns=client.GetStream();
 				var w=new BinaryWriter(ns);
-				byte[] data=CryptingCore2.CryptingCore2.Cipher(txt);
 				w.Write(data.LongLength);
 				w.Write(data);
 				w.Flush();
@@ -102,6 +110,10 @@ namespace CipheringMachine
 			catch (System.Net.Sockets.SocketException)
 			{
 				theirtextbox.Text="[ИЗВИНИТЕ, ЧТО-ТО НЕ ТАК СО СВЯЗЬЮ С СОБЕСЕДНИКОМ]";
+			}
+			catch (System.Exception) // символа нет в словаре, или не загружены алфавит или словарь
+			{
+				theirtextbox.Text="[ИЗВИНИТЕ, ЧТО-ТО НЕ ТАК С АЛФАВИТОМ, СЛОВАРЁМ ИЛИ СООБЩЕНИЕМ]";
 			}
 		}
 
@@ -181,7 +193,14 @@ namespace CipheringMachine
 				int pos=theirtextbox.GetCharIndexFromPosition(new System.Drawing.Point(Args.X,Args.Y));
 				char letter=correctingLetter.Text[0]; // взять первый символ с заметки
 				CryptingCore2.CryptingCore2.AddEdit(pos,letter); // передать в модуль исправления
-				theirtextbox.Text=CryptingCore2.CryptingCore2.Uncipher(true); // расшифровать с исправлением вручную
+				try
+				{
+					theirtextbox.Text=CryptingCore2.CryptingCore2.Uncipher(true); // расшифровать с исправлением вручную
+				}
+				catch (System.Exception) // не загружены алфавит или словарь, или сообщения ещё нет
+				{
+					theirtextbox.Text="[ИЗВИНИТЕ, ЧТО-ТО НЕ ТАК С АЛФАВИТОМ, СЛОВАРЁМ ИЛИ СООБЩЕНИЕМ]";
+				}
 			}
 		}
 		

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -15,6 +17,7 @@ using State = CryptingCore2_implementation______.CryptingCore2_implementation___
 public class CipheringMachineTests
 {
 	const string Error = "[ИЗВИНИТЕ, ЧТО-ТО НЕ ТАК СО СВЯЗЬЮ С СОБЕСЕДНИКОМ]";
+	const string CipherError = "[ИЗВИНИТЕ, ЧТО-ТО НЕ ТАК С АЛФАВИТОМ, СЛОВАРЁМ ИЛИ СООБЩЕНИЕМ]";
 	const string Message = "Привет, Alice! Как дела у Bob?";
 
 	static string Shipped(string name) // копия поставляемого файла во временной папке
@@ -35,6 +38,25 @@ public class CipheringMachineTests
 		var result = new byte[word.Length / 8];
 		word.CopyTo(result, 0);
 		return result;
+	}
+
+	static void LoadNothing() // как при запуске: алфавит, словарь и сообщение не загружены
+	{
+		State.alphabet = State.reservedAlphabet = null;
+		State.message = null;
+	}
+
+	static string Receive(Func<bool> send) // приём, как в ListenLoop; send повторяется, пока собеседник не слушает
+	{
+		Exception error = null;
+		var server = new Thread(() => { try { Machine.RunServer(Machine.ProcessCommand); } catch (Exception x) { error = x; } });
+		server.Start();
+		for (var i = 0; i < 100 && !send(); i++)
+			Thread.Sleep(50);
+		while (!server.Join(50)) // окно выводит сообщение из потока приёма
+			Application.DoEvents();
+		Assert.Null(error);
+		return Machine.theirtextbox.Text;
 	}
 
 	static Control[] ChatControls()
@@ -115,33 +137,54 @@ public class CipheringMachineTests
 	public void SentMessageIsReceivedAndShown()
 	{
 		LoadShipped();
-		Machine.InitializeComponents();
-		Machine.Ports(Machine.кнопка1, EventArgs.Empty);
-		Machine.port2 = Machine.port1; // собеседник слушает порт, на который мы отправляем
-		Machine.peerAddressTextBox.Text = "localhost";
-		Machine.mytextbox.Text = Message;
-		var server = new Thread(() => Machine.RunServer(Machine.ProcessCommand));
-		server.Start();
-		for (var i = 0; i < 100; i++) // пока сервер не слушает, отправка сообщает об ошибке
+		var data = Core.Cipher(Message);
+		RunForm(() =>
 		{
-			Machine.theirtextbox.Text = "";
-			Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
-			if (Machine.theirtextbox.Text != Error)
-				break;
-			Thread.Sleep(50);
-		}
-		Assert.True(server.Join(20000));
-		Assert.Equal(Message, Machine.theirtextbox.Text);
+			Control.CheckForIllegalCrossThreadCalls = true; // поле вывода меняется только в потоке окна
+			Machine.кнопка1.PerformClick();
+			Machine.port2 = Machine.port1; // собеседник слушает порт, на который мы отправляем
+			Machine.peerAddressTextBox.Text = "localhost";
+			Machine.mytextbox.Text = Message;
+			Assert.Equal(Message, Receive(() =>
+			{
+				Machine.theirtextbox.Text = "";
+				Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
+				return Machine.theirtextbox.Text != Error; // пока сервер не слушает, отправка сообщает об ошибке
+			}));
+			LoadNothing(); // приём без алфавита не роняет программу
+			Assert.Equal(CipherError, Receive(() =>
+			{
+				try
+				{
+					using (var peer = new TcpClient("localhost", Machine.port2))
+					{
+						var w = new BinaryWriter(peer.GetStream());
+						w.Write(data.LongLength);
+						w.Write(data);
+					}
+					return true;
+				}
+				catch (SocketException) { return false; }
+			}));
+		});
 	}
 
 	[Fact]
 	public void SendingToNobodyShowsTheErrorText()
 	{
+		LoadShipped();
 		Machine.InitializeComponents();
 		Machine.Ports(Machine.кнопка1, EventArgs.Empty);
 		Machine.peerAddressTextBox.Text = "localhost";
 		Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
 		Assert.Equal(Error, Machine.theirtextbox.Text);
+		var peer = new TcpListener(IPAddress.Loopback, Machine.port1);
+		peer.Start();
+		Machine.mytextbox.Text = "Цена: 5%"; // '%' нет в словаре
+		Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
+		Assert.Equal(CipherError, Machine.theirtextbox.Text);
+		Assert.False(peer.Pending()); // собеседник не ждёт сообщения, которое не придёт
+		peer.Stop();
 	}
 
 	[Fact]
@@ -167,6 +210,14 @@ public class CipheringMachineTests
 		Assert.Equal("Прzвет, Alice! Как дела у Bob?", Core.Uncipher(true));
 		Assert.Equal(data.Skip(2 * 125).Take(125), Bytes(State.alphabet[State.avdict['z']])); // алфавит запоминает исправленное кодовое слово
 		Assert.Equal(-1, Core.AddEdit(3, '€'));
+		LoadNothing();
+		RunForm(() =>
+		{
+			Machine.кнопка1.PerformClick();
+			Machine.correctingLetter.Text = "Ж";
+			Machine.tryToClick(Machine.theirtextbox, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+			Assert.Equal(CipherError, Machine.theirtextbox.Text);
+		});
 	}
 
 	[Fact]
