@@ -10,9 +10,9 @@ namespace CipheringMachine
 	[FormMarker]
 	public class CipheringMachine
 	{
-		public static int port1; // порт отправки
+		public static int sendPort; // порт отправки
 		//---------------------------------------
-		public static int port2; // порт приёма
+		public static int listenPort; // порт приёма
 		
 		// область универсальных для CM (ulcm) элементов
 		public static Form mainform;
@@ -22,15 +22,15 @@ namespace CipheringMachine
 		public static TextBox peerAddressTextBox; // поле ввода IP
 		public static Button слушатьКнопка; // кнопка "СЛушать в Интернет"
 		public static Label подпись; // "последнее сообщение собеседника: "
-		public static Button кнопка1;
-		public static Button кнопка2;
+		public static Button кнопкаПлюс;
+		public static Button кнопкаМинус;
 		public static Label подписьВхода; // "Беседовать между собой могут..."
 		public static Button кнопкаОткрытьСловарь; // открыть словарь
 		public static Button кнопкаОткрытьАлфавит; // открыть алфавит
 		//------------------------------------------
 		// Диалоговые окна:
-		public static OpenFileDialog диалоговое1; // открыть файл алфавита
-		public static OpenFileDialog диалоговое2; // открыть файл словаря
+		public static OpenFileDialog диалоговоеАлфавита; // открыть файл алфавита
+		public static OpenFileDialog диалоговоеСловаря; // открыть файл словаря
 		//------------------------------------------
 		public static TextBox correctingLetter; // поле для символа, которым исправляется символ по месту клика
 		public static bool isRunning;
@@ -48,7 +48,7 @@ namespace CipheringMachine
 		{
 			ulong IncomeMessageLength; // Длина входящего сообщения
 			//ЖДЁМ РУКОПОЖАТИЯ
-			var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.IPv6Any,port2);
+			var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.IPv6Any,listenPort);
 			listener.Start();
 			var client=listener.AcceptTcpClient();
 			// Считывание потока
@@ -95,7 +95,7 @@ namespace CipheringMachine
 			try
 			{
 				byte[] data=CryptingCore2.CryptingCore2.Cipher(txt); // до соединения: если не зашифровать, собеседник не ждёт
-				var client=new TcpClient(peerAddressTextBox.Text,port1);
+				var client=new TcpClient(peerAddressTextBox.Text,sendPort);
 				// BinaryWriter позволяет записывать данные в поток
 				var ns=client.GetStream();
 				var w=new BinaryWriter(ns);
@@ -146,15 +146,15 @@ namespace CipheringMachine
 		public static void Ports(Object Sender, System.EventArgs Args)
 		{
 			// спрятать и показать элементы
-			if (Sender.GetHashCode()==кнопка1.GetHashCode()) // если первая кнопка
+			if (Sender.GetHashCode()==кнопкаПлюс.GetHashCode()) // если первая кнопка
 			{ // полярность +
-				port1=13999;
-				port2=14000;
+				sendPort=13999;
+				listenPort=14000;
 			}
 			else
 			{ // полярность -
-				port1=14000;
-				port2=13999;
+				sendPort=14000;
+				listenPort=13999;
 			}
 			mytextbox.Visible=true; // окно набора
 			theirtextbox.Visible=true; // окно вывода
@@ -167,21 +167,21 @@ namespace CipheringMachine
 			кнопкаОткрытьСловарь.Visible=true;
 			кнопкаОткрытьАлфавит.Visible=true;
 			//----------
-			кнопка1.Visible=false;
-			кнопка2.Visible=false;
+			кнопкаПлюс.Visible=false;
+			кнопкаМинус.Visible=false;
 			подписьВхода.Visible=false; // "Беседовать между собой"
 		}
 		
 		public static void openAlphabet(Object Sender, System.EventArgs Args)
 		{
-			диалоговое1.ShowDialog();
-			CryptingCore2.CryptingCore2.LoadAlphabet(диалоговое1.FileName);
+			диалоговоеАлфавита.ShowDialog();
+			CryptingCore2.CryptingCore2.LoadAlphabet(диалоговоеАлфавита.FileName);
 		}
 		
 		public static void openDictionary(Object Sender, System.EventArgs Args)
 		{
-			диалоговое2.ShowDialog();
-			CryptingCore2.CryptingCore2.LoadDict(диалоговое2.FileName);
+			диалоговоеСловаря.ShowDialog();
+			CryptingCore2.CryptingCore2.LoadDict(диалоговоеСловаря.FileName);
 		}
 		
 		public static void tryToClick(Object Sender, System.Windows.Forms.MouseEventArgs Args) // ПОПЫТАТЬСЯ ВСТАВИТЬ ИСПРАВЛЕНИЕ
@@ -223,16 +223,16 @@ namespace CipheringMachine
 			подписьВхода.Top=12;
 			подписьВхода.Width=300;
 			подписьВхода.Parent=mainform;
-			кнопка1.Text="Полярность \"+\"";
-			кнопка1.Left=10;
-			кнопка1.Top=50;
-			кнопка1.Height=400;
-			кнопка1.Width=400;
-			кнопка2.Text="Полярность \"-\"";
-			кнопка2.Left=450;
-			кнопка2.Top=50;
-			кнопка2.Height=400;
-			кнопка2.Width=400;
+			кнопкаПлюс.Text="Полярность \"+\"";
+			кнопкаПлюс.Left=10;
+			кнопкаПлюс.Top=50;
+			кнопкаПлюс.Height=400;
+			кнопкаПлюс.Width=400;
+			кнопкаМинус.Text="Полярность \"-\"";
+			кнопкаМинус.Left=450;
+			кнопкаМинус.Top=50;
+			кнопкаМинус.Height=400;
+			кнопкаМинус.Width=400;
 			кнопкаОткрытьСловарь.Left=650;
 			кнопкаОткрытьСловарь.Height=20;
 			кнопкаОткрытьАлфавит.Left=725;
@@ -241,8 +241,8 @@ namespace CipheringMachine
 			кнопкаОткрытьАлфавит.Text="Алфавит";
 			кнопкаОткрытьСловарь.Parent=mainform;
 			кнопкаОткрытьАлфавит.Parent=mainform;
-			кнопка1.Parent=mainform;
-			кнопка2.Parent=mainform;
+			кнопкаПлюс.Parent=mainform;
+			кнопкаМинус.Parent=mainform;
 			correctingLetter.Top=450;
 			correctingLetter.Left=600;
 			correctingLetter.Parent=mainform;
@@ -285,8 +285,8 @@ namespace CipheringMachine
 			слушатьКнопка.Click+=ListenNow;
 			кнопкаОткрытьАлфавит.Click+=openAlphabet;
 			кнопкаОткрытьСловарь.Click+=openDictionary;
-			кнопка1.Click+=Ports;
-			кнопка2.Click+=Ports;
+			кнопкаПлюс.Click+=Ports;
+			кнопкаМинус.Click+=Ports;
 			mainform.Closed+=StopProgram;
 			theirtextbox.MouseClick+=tryToClick; // установка события для поиска и попытки исправить однобуквенную ошибку
 			
@@ -318,15 +318,15 @@ namespace CipheringMachine
 			peerAddressTextBox=new TextBox();
 			слушатьКнопка=new Button();
 			подпись=new Label();
-			кнопка1=new Button();
-			кнопка2=new Button();
+			кнопкаПлюс=new Button();
+			кнопкаМинус=new Button();
 			подписьВхода=new Label();
 			//------
 			кнопкаОткрытьСловарь=new Button();
 			кнопкаОткрытьАлфавит=new Button();
 			//-----
-			диалоговое1=new OpenFileDialog();
-			диалоговое2=new OpenFileDialog();
+			диалоговоеАлфавита=new OpenFileDialog();
+			диалоговоеСловаря=new OpenFileDialog();
 			correctingLetter=new TextBox();
 			isRunning=true;
 		}

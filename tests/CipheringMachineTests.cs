@@ -85,9 +85,9 @@ public class CipheringMachineTests
 		RunForm(() =>
 		{
 			Assert.Equal("Реликвия", Machine.mainform.Text);
-			Assert.True(Machine.кнопка1.Visible && Machine.кнопка2.Visible);
-			Assert.Equal("Полярность \"+\"", Machine.кнопка1.Text);
-			Assert.Equal("Полярность \"-\"", Machine.кнопка2.Text);
+			Assert.True(Machine.кнопкаПлюс.Visible && Machine.кнопкаМинус.Visible);
+			Assert.Equal("Полярность \"+\"", Machine.кнопкаПлюс.Text);
+			Assert.Equal("Полярность \"-\"", Machine.кнопкаМинус.Text);
 			Assert.All(ChatControls(), c => Assert.False(c.Visible));
 		});
 	}
@@ -99,11 +99,11 @@ public class CipheringMachineTests
 	{
 		RunForm(() =>
 		{
-			(plus ? Machine.кнопка1 : Machine.кнопка2).PerformClick();
-			Assert.Equal(send, Machine.port1);
-			Assert.Equal(listen, Machine.port2);
+			(plus ? Machine.кнопкаПлюс : Machine.кнопкаМинус).PerformClick();
+			Assert.Equal(send, Machine.sendPort);
+			Assert.Equal(listen, Machine.listenPort);
 			Assert.All(ChatControls(), c => Assert.True(c.Visible));
-			Assert.False(Machine.кнопка1.Visible || Machine.кнопка2.Visible);
+			Assert.False(Machine.кнопкаПлюс.Visible || Machine.кнопкаМинус.Visible);
 		});
 	}
 
@@ -141,8 +141,8 @@ public class CipheringMachineTests
 		RunForm(() =>
 		{
 			Control.CheckForIllegalCrossThreadCalls = true; // поле вывода меняется только в потоке окна
-			Machine.кнопка1.PerformClick();
-			Machine.port2 = Machine.port1; // собеседник слушает порт, на который мы отправляем
+			Machine.кнопкаПлюс.PerformClick();
+			Machine.listenPort = Machine.sendPort; // собеседник слушает порт, на который мы отправляем
 			Machine.peerAddressTextBox.Text = "localhost";
 			Machine.mytextbox.Text = Message;
 			Assert.Equal(Message, Receive(() =>
@@ -156,7 +156,7 @@ public class CipheringMachineTests
 			{
 				try
 				{
-					using (var peer = new TcpClient("localhost", Machine.port2))
+					using (var peer = new TcpClient("localhost", Machine.listenPort))
 					{
 						var w = new BinaryWriter(peer.GetStream());
 						w.Write(data.LongLength);
@@ -174,11 +174,11 @@ public class CipheringMachineTests
 	{
 		LoadShipped();
 		Machine.InitializeComponents();
-		Machine.Ports(Machine.кнопка1, EventArgs.Empty);
+		Machine.Ports(Machine.кнопкаПлюс, EventArgs.Empty);
 		Machine.peerAddressTextBox.Text = "localhost";
 		Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
 		Assert.Equal(Error, Machine.theirtextbox.Text);
-		var peer = new TcpListener(IPAddress.Loopback, Machine.port1);
+		var peer = new TcpListener(IPAddress.Loopback, Machine.sendPort);
 		peer.Start();
 		Machine.mytextbox.Text = "Цена: 5%"; // '%' нет в словаре
 		Machine.SendMessage(Machine.sendbutton, EventArgs.Empty);
@@ -196,7 +196,7 @@ public class CipheringMachineTests
 		Core.EraseAllEdits();
 		RunForm(() =>
 		{
-			Machine.кнопка1.PerformClick();
+			Machine.кнопкаПлюс.PerformClick();
 			Machine.ProcessCommand(Core.Uncipher(false));
 			var at = Machine.theirtextbox.GetPositionFromCharIndex(2);
 			var click = new MouseEventArgs(MouseButtons.Left, 1, at.X + 1, at.Y + 1, 0);
@@ -213,7 +213,7 @@ public class CipheringMachineTests
 		LoadNothing();
 		RunForm(() =>
 		{
-			Machine.кнопка1.PerformClick();
+			Machine.кнопкаПлюс.PerformClick();
 			Machine.correctingLetter.Text = "Ж";
 			Machine.tryToClick(Machine.theirtextbox, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
 			Assert.Equal(CipherError, Machine.theirtextbox.Text);
