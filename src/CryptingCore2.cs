@@ -19,11 +19,11 @@ namespace CryptingCore2
 			edits.Clear();
 		}
 
-		public static string Uncipher(bool cancelPrevoiusUnciphering) // РАСШИФРОВАТЬ СООБЩЕНИЕ
-		// cancelPrevoiusUnciphering - отменить действия предыдущего расшифрирования
+		public static string Uncipher(bool cancelPreviousUnciphering) // РАСШИФРОВАТЬ СООБЩЕНИЕ
+		// cancelPreviousUnciphering - отменить действия предыдущего расшифрирования
 		{
 			ulong b=0;
-			if (cancelPrevoiusUnciphering) // если расшифрирование идёт не сначала
+			if (cancelPreviousUnciphering) // если расшифрирование идёт не сначала
 				alphabet=PABCSystem.PABCSystem.Copy(reservedAlphabet); // возвращение испорченных записей в алфавит
 			else // расшифрирование сначала
 				reservedAlphabet=PABCSystem.PABCSystem.Copy(alphabet); // сохранение алфавита
@@ -118,31 +118,31 @@ namespace CryptingCore2
 				PABCSystem.PABCSystem.Assign(f,fileName);
 				PABCSystem.PABCSystem.Reset(f);
 				// получить длину алфавита и длину кодового слова одного символа
-				var importedBits=(int)PABCSystem.PABCSystem.BinaryFileRead(ref f,typeof(int));
-				var importedSyms=(int)PABCSystem.PABCSystem.BinaryFileRead(ref f,typeof(int));
+				var importedSymbols=(int)PABCSystem.PABCSystem.BinaryFileRead(ref f,typeof(int));
+				var importedSymbolLength=(int)PABCSystem.PABCSystem.BinaryFileRead(ref f,typeof(int));
 				// задать размеры
-				LENGTH_OF_ALPHABET=importedBits;
+				LENGTH_OF_ALPHABET=importedSymbols;
 				MUTATIONS=LENGTH_OF_ALPHABET/7;
-				LENGTH_OF_SYMBOL=importedSyms;
-				importedSyms/=8;
+				LENGTH_OF_SYMBOL=importedSymbolLength;
+				importedSymbolLength/=8;
 				// получить алфавит
 				byte[][] X=null;
 				// задание длины массива []Х
-				Array.Resize(ref X,importedBits);
-				for (var i=0;i<importedBits;i++)
+				Array.Resize(ref X,importedSymbols);
+				for (var i=0;i<importedSymbols;i++)
 				{
-					Array.Resize(ref X[i],importedSyms);
+					Array.Resize(ref X[i],importedSymbolLength);
 				}
 				Array.Resize(ref alphabet,0);
-				Array.Resize(ref alphabet,importedBits);
+				Array.Resize(ref alphabet,importedSymbols);
 				// заполнение []Х байтами из файла
-				for (var i=0;i<importedBits;i++)
-					for (var j=0;j<importedSyms;j++)
+				for (var i=0;i<importedSymbols;i++)
+					for (var j=0;j<importedSymbolLength;j++)
 					{
 						X[i][j]=(byte)PABCSystem.PABCSystem.BinaryFileRead(ref f,typeof(byte));
 					}
 				// переписать []Х в []alphabet
-				for (var i=0;i<importedBits;i++)
+				for (var i=0;i<importedSymbols;i++)
 				{
 					// преобразуем []X в BitArray
 					alphabet[i]=new BitArray(X[i]);
