@@ -38,7 +38,7 @@ namespace CryptingCore2
 				else // без исправления
 					ch=theSamestLiter(d); // алгоритмическое расшифрирование
 				alphabet[ch]=d; // исправление кодового слова в алфавите
-				a+=((char)revdict[ch]).ToString(); // добавление в сообщение
+				a+=revdict[ch].ToString(); // добавление в сообщение
 				b+=(ulong)(LENGTH_OF_SYMBOL/8);
 				c++;
 			}

@@ -241,7 +241,7 @@ public class CipheringMachineTests
 	{
 		LoadShipped();
 		var word = new BitArray(State.alphabet[77]);
-		for (var j = 0; j < 1000; j += 5)
+		for (var j = 0; j < State.LENGTH_OF_SYMBOL; j += 5)
 			word[j] = !word[j];
 		Assert.Equal(77, State.theSamestLiter(word));
 	}
