@@ -78,10 +78,9 @@ namespace CipheringMachine
 			listener.Stop();
 		}
 		
-		// Теперь метод для обработки команд
 		public static void ProcessCommand(string info) // вывод принятого сообщения
 		{
-			// Присвойте полученную строку в поле вывода (в потоке окна: сообщение приходит из потока приёма)
+			// полученная строка - в поле вывода (в потоке окна: сообщение приходит из потока приёма)
 			theirtextbox.Invoke(new System.Action(()=>theirtextbox.Text=info));
 		}
 		
